@@ -10,5 +10,6 @@ namespace Alteza.Api.Dam.Bynder.Models.AssetTracker
         Post = 1,
         Put = 2,
         Delete = 3,
+        DeleteVersion = 4,
     }
 }

@@ -74,7 +74,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
                 var fieldId = GetFieldId();
                 // The field ID is passed along so the selector can apply per-field settings; it is
                 // null when the control attributes carry no "fld=".
-                url += ConfigurationService.Configuration.GetAssetSelectorParameters(mode: AssetSelectorMode.SingleSelectFile.ToString(), fieldId: fieldId, displayFormat: "link");
+                url += ConfigurationService.Configuration.GetAssetSelectorParameters(mode: AssetSelectorMode.SingleSelectFile.ToString(), sitecoreFieldId: fieldId, sitecoreFieldType: "link");
                 var options = new Sitecore.Web.UI.Sheer.ModalDialogOptions(url)
                 {
                     Header = "Asset Selector",

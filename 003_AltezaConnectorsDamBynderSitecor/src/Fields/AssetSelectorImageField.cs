@@ -85,15 +85,13 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
                 case "alteza:image:clear":
                     Sitecore.Context.ClientPage.Start(this, "Clear");
                     return;
-                // Properties is the only case that breaks rather than returns, so it falls through
-                // and clears Value below.
                 case "alteza:image:properties":
                     Sitecore.Context.ClientPage.Start(this, "ShowPropertiesOverride");
-                    break;
+                    return;
             }
 
-            // Any message that reaches this point empties Value, and the field is marked modified
-            // only when Value was non-empty.
+            // Any other message that reaches this point empties Value, and the field is marked
+            // modified only when Value was non-empty.
             if (Value.Length > 0)
             {
                 SetModified();
@@ -306,7 +304,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(new ID(GetFieldId()), "image").DefaultEditorDerivative
                 .ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
             html.AppendLine("<div class=\"scContentControlImageImage\" style=\"text-align:left; min-height: 128px\">");
-            if (selection?.Type == AssetSelectionType.Asset)
+            if (selection?.Type == AssetSelectionType.Assets)
             {
                 foreach (var asset in selection.Assets)
                 {

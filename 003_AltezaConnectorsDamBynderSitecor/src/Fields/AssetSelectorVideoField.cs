@@ -101,7 +101,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
                 var url = Sitecore.UIUtil.GetUri("/AssetSelector/AssetSelector.aspx");
                 var fieldId = GetFieldId();
-                url += ConfigurationService.Configuration.GetAssetSelectorParameters(type: "video", mode: mode.ToString(), selectedAssetIds: selectedAssetId, fieldId: fieldId, displayFormat: "video");
+                url += ConfigurationService.Configuration.GetAssetSelectorParameters(assetTypes: "video", mode: mode.ToString(), preselectedAssets: selectedAssetId, sitecoreFieldId: fieldId, sitecoreFieldType: "video");
                 var options = new Sitecore.Web.UI.Sheer.ModalDialogOptions(url)
                 {
                     Header = "Asset Selector",

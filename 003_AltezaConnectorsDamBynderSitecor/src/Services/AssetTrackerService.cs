@@ -2,7 +2,6 @@ using Alteza.Api.Dam.Bynder.Models.AssetTracker;
 using Alteza.Api.Dam.Bynder.Models.Assets;
 using Alteza.Connectors.Dam.Bynder.Common;
 using Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker;
-using Alteza.Connectors.Dam.Bynder.SitecoreXp.Common;
 using Alteza.Connectors.Dam.Bynder.SitecoreXp.Extensions;
 using HtmlAgilityPack;
 using Sitecore.Data.Items;

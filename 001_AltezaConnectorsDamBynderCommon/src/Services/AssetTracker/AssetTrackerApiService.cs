@@ -34,7 +34,7 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
             {
                 var requestModel = new AssetTrackerRequestModel
                 {
-                    Method = HttpMethod.POST,
+                    Method = HttpMethod.Post,
                     ItemId = itemId,
                     ItemName = itemName,
                     ItemPath = itemPath,
@@ -57,7 +57,7 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
             {
                 var requestModel = new AssetTrackerRequestModel
                 {
-                    Method = HttpMethod.DELETE,
+                    Method = HttpMethod.Delete,
                     ItemId = itemId,
                 };
 
@@ -79,7 +79,7 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
             {
                 var requestModel = new AssetTrackerRequestModel
                 {
-                    Method = HttpMethod.DELETE_VERSION,
+                    Method = HttpMethod.DeleteVersion,
                     ItemId = itemId,
                     VersionId = versionId
                 };

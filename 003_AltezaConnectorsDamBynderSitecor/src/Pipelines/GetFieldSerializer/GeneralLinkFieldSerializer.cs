@@ -35,7 +35,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
 
             // The asset is only added when the active field configuration enables it; without a
             // field configuration nothing is added.
-            if (ServiceLocator.ConnectorConfigurationService.Configuration.Remote.FieldConfiguration?.GetActiveConfiguration(field.InnerField).EnableLayoutServiceAssetResult ?? false)
+            if (ServiceLocator.ConnectorConfigurationService.Configuration.Remote.FieldConfiguration?.GetActiveConfiguration(field.InnerField)?.EnableLayoutServiceAssetResult ?? false)
             {
                 writer.WritePropertyName("asset");
                 var asset = field.InnerField?.GetAssetSelection()?.Assets?.FirstOrDefault();

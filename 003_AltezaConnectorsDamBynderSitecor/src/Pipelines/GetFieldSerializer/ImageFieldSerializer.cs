@@ -27,7 +27,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
                 writer.WriteValue(imageProperty.Value);
             }
             
-            if (ServiceLocator.ConnectorConfigurationService.Configuration.Remote.FieldConfiguration?.GetActiveConfiguration(field).EnableLayoutServiceAssetResult ?? false)
+            if (ServiceLocator.ConnectorConfigurationService.Configuration.Remote.FieldConfiguration?.GetActiveConfiguration(field)?.EnableLayoutServiceAssetResult ?? false)
             {
                 writer.WritePropertyName("asset");
                 var asset = field.GetAssetSelection()?.Assets?.FirstOrDefault();

@@ -92,7 +92,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
             }
 
             // The asset is only added when the active field configuration enables it.
-            if (ServiceLocator.ConnectorConfigurationService.Configuration.Remote.FieldConfiguration?.GetActiveConfiguration(field).EnableLayoutServiceAssetResult ?? false)
+            if (ServiceLocator.ConnectorConfigurationService.Configuration.Remote.FieldConfiguration?.GetActiveConfiguration(field)?.EnableLayoutServiceAssetResult ?? false)
             {
                 writer.WritePropertyName("asset");
                 var asset = field.GetAssetSelection()?.Assets?.FirstOrDefault();

@@ -84,7 +84,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.RenderField
             var assetSelectionTypeClassSuffix = "singleasset";
             if(assetSelection == null) return RenderFieldResult.Empty;
             
-            if (assetSelection.Type == AssetSelectionType.SingleFile)
+            if (assetSelection.Type == AssetSelectionType.File)
                 assetSelectionTypeClassSuffix = "singlefile";
             else if (assetSelection.Assets.Count > 1)
                 assetSelectionTypeClassSuffix = "multiasset"; 
@@ -104,12 +104,12 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.RenderField
             var attributesString = string.Join(" ", attributes.Select(kvp => kvp.Key + "=\"" + kvp.Value.Replace("\"", "") + "\""));
             
             string output = "";
-            if (assetSelection.Type == AssetSelectionType.SingleAsset)
+            if (assetSelection.Type == AssetSelectionType.Assets)
             {
                 // Multiple assets are wrapped in one div that carries the type classes and the
                 // remaining attributes; a single asset gets no wrapper.
                 if (assetSelectionTypeClassSuffix == "multiasset" && assetSelection.Assets.Count > 1)
-                    output += "<div class=\"alteza-dam-image alteza-dam-" + assetSelectionTypeClassSuffix + " " + attributesString + "\">";
+                    output += "<div class=\"alteza-dam-image alteza-dam-" + assetSelectionTypeClassSuffix + "\" " + attributesString + ">";
                 
                 foreach (var asset in assetSelection.Assets)
                 {
@@ -138,7 +138,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.RenderField
                     output += "</div>";
             }
 
-            if (assetSelection.Type == AssetSelectionType.SingleFile)
+            if (assetSelection.Type == AssetSelectionType.File)
             {
                 if (assetSelection.File != null)
                 {

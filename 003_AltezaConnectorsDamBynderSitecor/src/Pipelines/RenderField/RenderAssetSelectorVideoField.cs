@@ -77,7 +77,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.RenderField
             var attributesString = string.Join(" ", attributes.Select(kvp => kvp.Key + "=\"" + kvp.Value.Replace("\"", "") + "\""));
 
             string output = "";
-            if (assetSelection.Type == AssetSelectionType.SingleFile)
+            if (assetSelection.Type == AssetSelectionType.File)
             {
                 if (assetSelection.File != null)
                 {
