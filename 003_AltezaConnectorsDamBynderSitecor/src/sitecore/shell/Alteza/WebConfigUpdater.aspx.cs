@@ -27,7 +27,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.sitecore.shell.Alteza
 
             if (bynderConfig != null)
             {
-                if (bynderConfig.Remote?.Bynder?.AssetSelector?.Dam.Equals("webdam", StringComparison.OrdinalIgnoreCase) == true)
+                if (bynderConfig.Remote?.Bynder?.AssetSelector?.Dam?.Equals("webdam", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     portal = bynderConfig.Local?.WebDamCdn;
                 }
