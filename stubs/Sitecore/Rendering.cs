@@ -326,12 +326,14 @@ namespace Sitecore.Buckets.FieldTypes
     /// </summary>
     public class SourceFilterBuilder
     {
-        private readonly System.Collections.Specialized.NameValueCollection source;
+        private readonly Dictionary<string, string> source;
         private readonly List<KeyValuePair<string, string>> parts = new List<KeyValuePair<string, string>>();
 
         public SourceFilterBuilder(string source)
         {
-            this.source = HttpUtility.ParseQueryString(source ?? string.Empty);
+            this.source = (source ?? string.Empty).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(setting => setting.Split(new[] { '=' }, 2))
+                .ToDictionary(pair => pair[0], pair => pair.Length > 1 ? pair[1] : string.Empty);
         }
 
         public void BuildLocationPart(string name, string key) => BuildPart(name, key);
@@ -341,7 +343,7 @@ namespace Sitecore.Buckets.FieldTypes
         /// </summary>
         public void BuildFilterPart(string name)
         {
-            foreach (var filter in (source[name] ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var filter in Setting(name).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var pair = filter.TrimStart('+', '-').Split(new[] { ':' }, 2);
                 parts.Add(new KeyValuePair<string, string>(pair[0], pair.Length > 1 ? pair[1] : string.Empty));
@@ -354,7 +356,7 @@ namespace Sitecore.Buckets.FieldTypes
         /// </summary>
         public void BuildPart(string name, string key, bool keepCase = true, bool splitValues = false)
         {
-            var value = source[name];
+            var value = Setting(name);
             if (string.IsNullOrEmpty(value))
             {
                 return;
@@ -367,6 +369,8 @@ namespace Sitecore.Buckets.FieldTypes
         }
 
         public List<KeyValuePair<string, string>> GetResult() => parts;
+
+        private string Setting(string name) => source.TryGetValue(name, out var value) ? value : string.Empty;
 
         public string JoinParts(string partSeparator, string keySeparator, List<KeyValuePair<string, string>> result)
         {
