@@ -158,7 +158,6 @@ namespace Sitecore.Data.Items
         public Database Database { get; }
         public ItemPath Paths { get; }
         public ItemVersion Version { get; } = new ItemVersion { Number = 1 };
-        public Language Language { get; } = Language.Parse("en");
         public FieldCollection Fields { get; }
         public ItemEditing Editing { get; }
 

@@ -110,7 +110,7 @@ namespace Sitecore.Configuration
 
 namespace Sitecore.Pipelines
 {
-    public class PipelineArgs : EventArgs
+    public class PipelineArgs
     {
         public bool Aborted { get; private set; }
 
