@@ -14,10 +14,7 @@ namespace Alteza.Tests
 
         private static object License()
         {
-            var configuration = ServiceLocator.ConnectorConfigurationService.Configuration;
-            configuration.Remote = new Api.Dam.Bynder.Models.Configuration.ConfigurationModel { ApiKey = "hub-key" };
-            configuration.Remote.Bynder.PortalUrl = "https://portal.example/";
-            configuration.Remote.Bynder.AssetSelector.Dam = "bynder";
+            TestSite.Licensed(r => r.Bynder.PortalUrl = "https://portal.example/");
             return null;
         }
 

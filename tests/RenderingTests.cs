@@ -62,7 +62,7 @@ namespace Alteza.Tests
 
             page["Hero"] = Stored(Selection(AssetSelectionType.Assets, null, "a1"));
             Assert.Equal("<img src=\"https://dam.example/a1/webimage.jpg\" width=\"400\" height=\"300\" alt=\"Desc a1\" class=\"hero\" />", RenderField(page, "Hero", "class", "hero"));
-            Assert.Contains("Could not display image. Derivative &#39;nope&#39; not found.".Replace("&#39;", "'"), RenderField(page, "Hero", "derivative", "nope").Replace("&#39;", "'"));
+            Assert.Contains("Could not display image. Derivative 'nope' not found.", RenderField(page, "Hero", "derivative", "nope").Replace("&#39;", "'"));
 
             page["Thumbnail"] = Stored(Selection(AssetSelectionType.File, "https://dam.example/a1/crop.jpg", "a1"));
             Assert.Equal("<img src=\"https://dam.example/a1/crop.jpg\" width=\"800\" height=\"600\" alt=\"Desc a1\" class=\"c\" />", RenderField(page, "Thumbnail", "class", "c"));
@@ -175,8 +175,9 @@ namespace Alteza.Tests
             Assert.Equal("https://dam.example/a1/webimage.jpg", repository.GetTag("og:image", new ID(Hero)).Content);
             Assert.Equal("http://localhost/-/media/Images/logo.ashx", repository.GetTag("og:image", new ID(Gallery)).Content);
             Assert.Null(repository.GetTag("og:image", new ID(Thumbnail)));
-            var title = page.Fields["Title"].ID;
-            Assert.Equal("og:title:Welcome", repository.GetTag("og:title", title) is var tag ? tag.Property + ":" + tag.Content : null);
+            var title = repository.GetTag("og:title", page.Fields["Title"].ID);
+            Assert.Equal("og:title", title.Property);
+            Assert.Equal("Welcome", title.Content);
         }
 
         [Fact]

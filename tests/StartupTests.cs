@@ -96,10 +96,7 @@ namespace Alteza.Tests
             var warnings = (string)host.Invoke(() =>
             {
                 HttpContext.Current = new HttpContext(new SimpleWorkerRequest("default.aspx", "", new StringWriter()));
-                var configuration = ServiceLocator.ConnectorConfigurationService.Configuration;
-                configuration.Remote = new Api.Dam.Bynder.Models.Configuration.ConfigurationModel { ApiKey = "hub-key" };
-                configuration.Remote.Bynder.PortalUrl = "https://portal.example";
-                configuration.Remote.Bynder.AssetSelector.Dam = "webdam-less";
+                var configuration = Licensed();
                 var args = new GetContentEditorWarningsArgs(configuration.ConnectorSettingsItem);
                 CorePipeline.Run("getContentEditorWarnings", args);
                 configuration.ConnectorSettingsItem["HideCspWarning"] = "1";

@@ -68,7 +68,7 @@ namespace Alteza.Tests
 
         /// <summary>
         /// Behind the licence: the loaded configuration gets a remote configuration with an API key,
-        /// as the hub would give it.
+        /// as the hub would give it; the client page starts anew.
         /// </summary>
         public static ConnectorConfiguration Licensed(Action<ConfigurationModel> setup = null)
         {

@@ -52,7 +52,7 @@ namespace Sitecore.Web.UI.Sheer
         public bool HasResult => !string.IsNullOrEmpty(Result) && Result != "undefined";
         public NameValueCollection Parameters { get; set; } = new NameValueCollection();
         public string Message { get; private set; }
-        internal bool Waiting { get; private set; }
+        internal bool Waiting { get; set; }
 
         public void AddMessage(string message) => Message += message + "\n";
 
@@ -125,7 +125,7 @@ namespace Sitecore.Web.UI.Sheer
 
         private void Invoke(object target, MethodInfo method, ClientPipelineArgs args)
         {
-            typeof(ClientPipelineArgs).GetProperty(nameof(args.Waiting), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(args, false);
+            args.Waiting = false;
             try
             {
                 method.Invoke(method.IsStatic ? null : target, new object[] { args });
@@ -292,6 +292,23 @@ namespace Sitecore.Shell.Applications.ContentEditor
         }
 
         protected override void Render(HtmlTextWriter writer) => DoRender(writer);
+
+        /// <summary>
+        /// Opens the dialog, and stores its result as the value on the postback.
+        /// </summary>
+        protected void ShowDialog(ClientPipelineArgs args, ModalDialogOptions options)
+        {
+            if (!args.IsPostBack)
+            {
+                SheerResponse.ShowModalDialog(options);
+                args.WaitForPostBack();
+            }
+            else if (args.HasResult)
+            {
+                SetValue(args.Result);
+                SetModified();
+            }
+        }
     }
 
     public class Text : EditorControl
@@ -313,17 +330,8 @@ namespace Sitecore.Shell.Applications.ContentEditor
         /// </summary>
         protected virtual void InsertLink(ClientPipelineArgs args)
         {
-            if (!args.IsPostBack)
-            {
-                var url = args.Parameters["url"] + "?" + GetHandle();
-                SheerResponse.ShowModalDialog(new ModalDialogOptions(url) { Width = args.Parameters["width"], Height = args.Parameters["height"], Response = true });
-                args.WaitForPostBack();
-            }
-            else if (args.HasResult)
-            {
-                SetValue(args.Result);
-                SetModified();
-            }
+            var url = args.Parameters["url"] + "?" + GetHandle();
+            ShowDialog(args, new ModalDialogOptions(url) { Width = args.Parameters["width"], Height = args.Parameters["height"], Response = true });
         }
 
         protected void Insert(string url, NameValueCollection parameters)
@@ -353,16 +361,7 @@ namespace Sitecore.Shell.Applications.ContentEditor
         /// </summary>
         protected void ShowProperties(ClientPipelineArgs args)
         {
-            if (!args.IsPostBack)
-            {
-                SheerResponse.ShowModalDialog(new ModalDialogOptions("/sitecore/shell/Applications/Media/ImageProperties.aspx?" + HttpUtility.UrlEncode(GetValue())) { Response = true });
-                args.WaitForPostBack();
-            }
-            else if (args.HasResult)
-            {
-                SetValue(args.Result);
-                SetModified();
-            }
+            ShowDialog(args, new ModalDialogOptions("/sitecore/shell/Applications/Media/ImageProperties.aspx?" + HttpUtility.UrlEncode(GetValue())) { Response = true });
         }
     }
 }
