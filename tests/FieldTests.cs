@@ -150,7 +150,7 @@ namespace Alteza.Tests
         [Fact]
         public void VideoFieldSelectsAFileAndClearsIt()
         {
-            Licensed();
+            Licensed(r => r.FieldConfiguration = new[] { new FieldConfiguration { FieldId = "global-video", DefaultEditorDerivative = "thumbnail" } });
             var field = new AssetSelectorVideoField { ID = "F2", ControlAttributes = $" fld={Clip}" };
             Assert.Contains("No video selected.", Render(field));
             field.HandleMessage(new Message("alteza:video:selectsinglefile(id=F2)"));
@@ -159,12 +159,12 @@ namespace Alteza.Tests
             var selection = Selection(AssetSelectionType.File, "https://dam.example/v1.mp4", "v1");
             Page.PostBack(selection);
             Assert.Equal(Stored(selection), field.Value);
-            Assert.Contains("<video controls=\"controls\" poster=\"https://dam.example/v1/webimage.jpg\" style=\"height:160px\"><source src=\"https://dam.example/v1.mp4\"></source></video>", Pane());
+            Assert.Contains("<video controls=\"controls\" poster=\"https://dam.example/v1/thumbnail.jpg\" style=\"height:160px\"><source src=\"https://dam.example/v1.mp4\"></source></video>", Pane());
             Assert.Contains("This video is selected from the DAM.", Render(field));
             field.HandleMessage(new Message("alteza:video:selectsinglefile(id=F2)"));
             Assert.Contains("&preselectedassets=v1&", DialogUrl());
 
-            field.HandleMessage(new Message("alteza:video:clear(id=F2,asset=v1)"));
+            field.HandleMessage(new Message("alteza:video:clear(id=F2)"));
             Assert.Equal("", field.Value);
             Assert.Contains("No video selected.", Pane());
         }

@@ -97,18 +97,19 @@ namespace Alteza.Tests
             page["Hero"] = Stored(Selection(AssetSelectionType.Assets, null, "a1"));
             page["Cta"] = $"<link text=\"Read\" linktype=\"external\" url=\"https://dam.example/f.pdf\"><![CDATA[{Selection(AssetSelectionType.File, "https://dam.example/f.pdf", "d1")}]]></link>";
             page["Clip"] = Stored(Selection(AssetSelectionType.File, "https://dam.example/v1.mp4", "v1"));
+            const string hero = "{\"Hero\":{\"src\":\"https://dam.example/a1/webimage.jpg\",\"width\":\"400\",\"height\":\"300\",\"alt\":\"Desc a1\"";
 
             Licensed(r => r.FieldConfiguration = new[] { new FieldConfiguration { FieldId = "global", EnableLayoutServiceAssetResult = true } });
-            Assert.StartsWith("{\"Hero\":{\"asset\":{\"id\":\"a1\",\"name\":\"Name a1\"", Serialize(page, "Hero"));
+            Assert.StartsWith(hero + ",\"asset\":{\"id\":\"a1\",\"name\":\"Name a1\"", Serialize(page, "Hero"));
             Assert.StartsWith("{\"Cta\":{\"text\":\"Read\",\"linktype\":\"external\",\"url\":\"https://dam.example/f.pdf\",\"asset\":{\"id\":\"d1\"", Serialize(page, "Cta"));
             Assert.StartsWith("{\"Clip\":{\"alt\":\"Desc v1\",\"src\":\"https://dam.example/v1.mp4\",\"asset\":{\"id\":\"v1\"", Serialize(page, "Clip"));
 
             Licensed(r => r.FieldConfiguration = new[] { new FieldConfiguration { FieldId = Gallery, EnableLayoutServiceAssetResult = true } });
-            Assert.Equal("{\"Hero\":{}}", Serialize(page, "Hero"));
+            Assert.Equal(hero + "}}", Serialize(page, "Hero"));
             Assert.Equal("{\"Cta\":{\"text\":\"Read\",\"linktype\":\"external\",\"url\":\"https://dam.example/f.pdf\"}}", Serialize(page, "Cta"));
             Assert.Equal("{\"Clip\":{\"alt\":\"Desc v1\",\"src\":\"https://dam.example/v1.mp4\"}}", Serialize(page, "Clip"));
             Licensed();
-            Assert.Equal("{\"Hero\":{}}", Serialize(page, "Hero"));
+            Assert.Equal(hero + "}}", Serialize(page, "Hero"));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using HtmlAgilityPack;
 using Newtonsoft.Json;
 using Sitecore.Collections;
 using Sitecore.Data;
@@ -237,7 +238,21 @@ namespace Sitecore.LayoutService.Serialization.FieldSerializers
         {
         }
 
-        protected override void WriteValue(Field field, JsonTextWriter writer) => WriteImageObject(new ImageField(field).GetAttributes(), field, writer);
+        /// <summary>
+        /// The image properties are the attributes of the first &lt;img&gt; of the rendered field, HTML-decoded.
+        /// </summary>
+        protected override void WriteValue(Field field, JsonTextWriter writer)
+        {
+            var html = new HtmlDocument();
+            html.LoadHtml(RenderField(field, false).ToString());
+            var imageProperties = new Dictionary<string, string>();
+            foreach (var attribute in html.DocumentNode.SelectSingleNode("//img")?.Attributes ?? Enumerable.Empty<HtmlAttribute>())
+            {
+                imageProperties[attribute.Name] = HttpUtility.HtmlDecode(attribute.Value);
+            }
+
+            WriteImageObject(imageProperties, field, writer);
+        }
 
         protected virtual void WriteImageObject(IDictionary<string, string> imageProperties, Field field, JsonTextWriter writer)
         {

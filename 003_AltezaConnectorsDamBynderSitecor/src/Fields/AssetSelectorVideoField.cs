@@ -47,7 +47,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
             var messageArgs = new ClientPipelineArgs();
             // Only a non-empty "asset" value is passed to the clear pipeline, where it names the
-            // asset to remove.
+            // asset to remove; without it the whole field is cleared.
             if (!string.IsNullOrEmpty(message["asset"]))
             {
                 messageArgs.AddMessage(message["asset"] ?? string.Empty);
@@ -140,12 +140,11 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var removeId = args.Message?.Trim('\n').Trim('\n');
             var json = XmlValue.Xml.InnerText;
             var selection = JsonConvert.DeserializeObject<AssetSelection>(json);
-            // A missing ID yields null; removing null from the list leaves it unchanged.
             var asset = selection.Assets.FirstOrDefault(x => x.Id.Equals(removeId));
             selection.Assets.Remove(asset);
-            // Removing the last asset clears the field to an empty value rather than storing an
-            // empty list.
-            var value = selection.Assets.Any() ? $"<asset><![CDATA[{JsonConvert.SerializeObject(selection)}]]></asset>" : string.Empty;
+            // A clear that names no asset, or removing the last asset, clears the field to an
+            // empty value rather than storing an empty list.
+            var value = removeId != null && selection.Assets.Any() ? $"<asset><![CDATA[{JsonConvert.SerializeObject(selection)}]]></asset>" : string.Empty;
             SetValue(value);
             UpdateSelectionHtml();
             SetModified();
@@ -186,7 +185,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var builder = new StringBuilder();
             // The poster uses the field's editor derivative, falling back to the default
             // derivative, matched by name ignoring case.
-            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(new Sitecore.Data.ID(GetFieldId()), "image").DefaultEditorDerivative.ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
+            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(new Sitecore.Data.ID(GetFieldId()), "video").DefaultEditorDerivative.ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
             builder.AppendLine("<div class=\"scContentControlImageImage\" style=\"text-align:left; min-height: 128px\">");
             // A player is drawn only for a file selection that has a file URL.
             if (selection != null && selection.Type == AssetSelectionType.File && selection.File != null)
