@@ -114,6 +114,9 @@ namespace Alteza.Tests
             field.HandleMessage(new Message("alteza:image:properties(id=F1)"));
             Assert.Equal("You cannot show properties on DAM selections.", Commands("Alert").Single().Value);
             Assert.Equal(dam, field.Value);
+            field.HandleMessage(new Message("contentimage:properties(id=F1)"));
+            Assert.Equal(dam, field.Value);
+            Assert.False(Page.Modified);
 
             field.Value = $"<image mediaid=\"{LogoId}\" />";
             field.HandleMessage(new Message("alteza:image:properties(id=F1)"));

@@ -191,6 +191,10 @@ namespace Alteza.Tests
             Assert.Equal("a1", page.GetSingleAsset(new ID(Gallery)).Id);
             Assert.Equal(new[] { "a1", "a2" }, page.GetMultiAssets("Gallery").Select(a => a.Id));
             Assert.Equal("https://dam.example/a1/crop.jpg", page.GetSingleFile(new ID(Thumbnail)).Url);
+            Assert.Equal(0, page.GetSingleAsset("Gallery").CompareTo(new Asset { Id = "A1" }));
+            var download = Master.CreateItem(ID.NewID, "/sitecore/content/Home/Download", new TemplateItem(ID.NewID, "Download", null, new TemplateFieldItem(ID.NewID, "File", "hdisfile")));
+            download["File"] = Stored(Selection(AssetSelectionType.File, "https://dam.example/d1.pdf", "d1"));
+            Assert.Equal("https://dam.example/d1.pdf", download.GetSingleFile("File").Url);
             Assert.Equal("https://dam.example/a2/thumbnail.jpg", page.GetMultiAssets(new ID(Gallery)).Last().GetDerivative("THUMBNAIL").Url);
             Assert.Null(page.GetSingleFile("Gallery"));
             Assert.False(page.IsAssetField("Title"));

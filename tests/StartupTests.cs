@@ -180,7 +180,7 @@ namespace Alteza.Tests
         }
 
         [Fact]
-        public void FailedSubmitDropsTheQueueAndAnEmptyQueueCallsNothing()
+        public void FailedSubmitDropsTheQueueAndEventsQueuedDuringAPostWaitForTheNext()
         {
             var logger = ServiceLocator.LoggingService;
             var tracker = new AssetTrackerApiService(logger, new ApiHttpRequestService());
@@ -192,6 +192,16 @@ namespace Alteza.Tests
                 tracker.SetApiEndpoint(hub.Url.ToString(), "api/assettracker");
                 Assert.Contains("Queue is empty. API not called", HostLog(() => tracker.SubmitQueue("key")));
                 Assert.Empty(hub.Requests);
+
+                tracker.ItemDeleted("key", "{B}");
+                hub.OnRequest = () => tracker.ItemDeleted("key", "{C}");
+                tracker.SubmitQueue("key");
+                hub.OnRequest = null;
+                tracker.SubmitQueue("key");
+                Assert.Equal(2, hub.Requests.Count);
+                Assert.Contains("\"ItemId\":\"{B}\"", hub.Requests[0]);
+                Assert.DoesNotContain("{B}", hub.Requests[1]);
+                Assert.Contains("\"ItemId\":\"{C}\"", hub.Requests[1]);
             }
         }
 

@@ -152,6 +152,11 @@ namespace Alteza.Tests
         public Uri Url { get; }
         public List<string> Requests { get; } = new List<string>();
 
+        /// <summary>
+        /// Runs while a request is in flight, before it is answered.
+        /// </summary>
+        public Action OnRequest { get; set; }
+
         public void Dispose() => listener.Close();
 
         private async void Serve()
@@ -176,6 +181,7 @@ namespace Alteza.Tests
                     }
                 }
 
+                OnRequest?.Invoke();
                 context.Response.StatusCode = 200;
                 context.Response.Close();
             }

@@ -27,6 +27,8 @@ namespace Sitecore.Data
 
         public static ID NewID => new ID(Guid.NewGuid());
 
+        public static ID Null => new ID(Guid.Empty);
+
         public override string ToString() => guid.ToString("B").ToUpperInvariant();
 
         public override bool Equals(object obj) => obj is ID other && other.guid == guid;

@@ -72,10 +72,10 @@ namespace Alteza.Api.Dam.Bynder.Models.Assets
         /// <returns>Zero when equal.</returns>
         public int CompareTo(object obj)
         {
-            // Compares by ID, ignoring case, against the other object's ToString(). An Asset
-            // argument only matches if its ToString() yields its ID; a null argument compares
-            // against null, so an asset with a non-null ID sorts after it.
-            return string.Compare(this.Id, obj?.ToString(), StringComparison.OrdinalIgnoreCase);
+            // Compares by ID, ignoring case, against another asset's ID or any other object's
+            // ToString(); a null argument compares against null, so an asset with a non-null ID
+            // sorts after it.
+            return string.Compare(this.Id, obj is Asset asset ? asset.Id : obj?.ToString(), StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -107,6 +107,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Extensions
                 case "hdisvideosinglefile":
                 case "hdisgenerallink":
                 case "hdisgenerallinksearch":
+                case "hdisfile":
                     return true;
 
                 default:

@@ -90,8 +90,14 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
                     return;
             }
 
-            // Any other message that reaches this point empties Value, and the field is marked
-            // modified only when Value was non-empty.
+            // Other messages, such as the base image commands (contentimage:*), are the base
+            // field's own and keep Value. Any other DAM message that reaches this point empties
+            // Value, and the field is marked modified only when Value was non-empty.
+            if (!message.Name.StartsWith("alteza:image:", StringComparison.Ordinal))
+            {
+                return;
+            }
+
             if (Value.Length > 0)
             {
                 SetModified();
@@ -136,7 +142,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
                 {
                     var xmlValue = XmlValue.Xml.InnerText;
                     var currentSelection = JsonConvert.DeserializeObject<AssetSelection>(xmlValue);
-                    if (currentSelection?.Assets.Count > 0)
+                    if (currentSelection?.Assets?.Count > 0)
                     {
                         selectedValue = string.Join(",", currentSelection.Assets.Select(x => x.Id));
                     }
@@ -157,9 +163,9 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
         protected void ProcessAssetSelectorResult(ClientPipelineArgs args)
         {
-            // Nothing is written when the dialog is cancelled or returns the value already stored.
-            // This avoids a spurious modified flag.
-            if (args.HasResult && !Value.Equals(args.Result))
+            // Nothing is written when the dialog is cancelled or returns the selection already
+            // stored. This avoids a spurious modified flag.
+            if (args.HasResult && !Value.Equals("<asset><![CDATA[" + args.Result + "]]></asset>"))
             {
                 // The JSON is kept inside CDATA so that its quotes and angle brackets do not break
                 // the XML.
@@ -301,7 +307,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var assetIndex = 0;
             // The preview rendition comes from the per-field configuration and falls back to the
             // local default derivative when the field setting is empty.
-            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(new ID(GetFieldId()), "image").DefaultEditorDerivative
+            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(GetFieldId() == null ? Sitecore.Data.ID.Null : new ID(GetFieldId()), "image").DefaultEditorDerivative
                 .ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
             html.AppendLine("<div class=\"scContentControlImageImage\" style=\"text-align:left; min-height: 128px\">");
             if (selection?.Type == AssetSelectionType.Assets)

@@ -92,7 +92,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
                         var selection = JsonConvert.DeserializeObject<AssetSelection>(json);
                         // When the JSON has no Assets list, the null-conditional comparison is
                         // false and no IDs are sent.
-                        if (selection?.Assets.Count > 0)
+                        if (selection?.Assets?.Count > 0)
                         {
                             selectedAssetId = string.Join(",", selection.Assets.Select(x => x.Id));
                         }
@@ -116,7 +116,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
         protected void ProcessAssetSelectorResult(ClientPipelineArgs args)
         {
-            if (args.HasResult && !Value.Equals(args.Result))
+            if (args.HasResult && !Value.Equals($"<asset><![CDATA[{args.Result}]]></asset>"))
             {
                 // The raw selector JSON is stored in CDATA so it survives the XML wrapping
                 // unchanged.
@@ -185,7 +185,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var builder = new StringBuilder();
             // The poster uses the field's editor derivative, falling back to the default
             // derivative, matched by name ignoring case.
-            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(new Sitecore.Data.ID(GetFieldId()), "video").DefaultEditorDerivative.ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
+            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(GetFieldId() == null ? Sitecore.Data.ID.Null : new Sitecore.Data.ID(GetFieldId()), "video").DefaultEditorDerivative.ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
             builder.AppendLine("<div class=\"scContentControlImageImage\" style=\"text-align:left; min-height: 128px\">");
             // A player is drawn only for a file selection that has a file URL.
             if (selection != null && selection.Type == AssetSelectionType.File && selection.File != null)

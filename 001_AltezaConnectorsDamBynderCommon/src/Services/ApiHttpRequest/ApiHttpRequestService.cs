@@ -23,7 +23,7 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.ApiHttpRequest
         /// </summary>
         public async Task<T> Get<T>(string apiKey, string methodName = null, IDictionary<string, string> data = null) where T : class
         {
-            var http = new HttpClient()
+            using var http = new HttpClient()
             {
                 BaseAddress = new Uri(EndpointDomain),
             };
@@ -35,13 +35,13 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.ApiHttpRequest
                 url += $"?{data.ToQueryString()}";
             }
 
-            var req = new HttpRequestMessage
+            using var req = new HttpRequestMessage
             {
                 Method = HttpMethod.Get,
                 RequestUri = new Uri(url, UriKind.RelativeOrAbsolute),
             };
             req.Headers.Add("api-key", apiKey);
-            var response = await http.SendAsync(req).ConfigureAwait(continueOnCapturedContext: false);
+            using var response = await http.SendAsync(req).ConfigureAwait(continueOnCapturedContext: false);
             response.EnsureSuccessStatusCode();
 
             return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false));
@@ -69,7 +69,7 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.ApiHttpRequest
 
         private async Task<T> HandleJsonRequest<T>(string apiKey, HttpMethod method, string methodName = null, object data = null) where T : class
         {
-            var http = new HttpClient()
+            using var http = new HttpClient()
             {
                 BaseAddress = new Uri(EndpointDomain),
             };
@@ -79,14 +79,14 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.ApiHttpRequest
             // the request body.
             var dataJson = JsonConvert.SerializeObject(data);
 
-            var req = new HttpRequestMessage
+            using var req = new HttpRequestMessage
             {
                 Method = method,
                 RequestUri = new Uri(url, UriKind.RelativeOrAbsolute),
             };
             req.Headers.Add("api-key", apiKey);
             req.Content = new StringContent(dataJson, Encoding.UTF8, "application/json");
-            var response = await http.SendAsync(req).ConfigureAwait(continueOnCapturedContext: false);
+            using var response = await http.SendAsync(req).ConfigureAwait(continueOnCapturedContext: false);
             response.EnsureSuccessStatusCode();
 
             return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false));

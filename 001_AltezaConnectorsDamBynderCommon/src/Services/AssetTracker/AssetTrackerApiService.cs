@@ -93,8 +93,8 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
         }
 
         /// <summary>
-        /// Sends every queued event in one POST to "{controller}/SubmitQueue", then empties the
-        /// queue.
+        /// Sends every queued event in one POST to "{controller}/SubmitQueue", then removes the
+        /// sent events from the queue.
         /// </summary>
         public void SubmitQueue(string apiKey)
         {
@@ -107,12 +107,18 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
                 return;
             }
 
+            // ToArray takes a snapshot under the lock, so the array sent is fixed even if events
+            // are added during the post.
+            AssetTrackerRequestModel[] sent;
+            lock (lockQueue)
+            {
+                sent = queue.ToArray();
+            }
+
             try
             {
-                LoggingService.LogInfo($"Queue contains {queue.Count} requests. Submitting to API.");
-                // ToArray takes a snapshot, so the array sent is fixed even if events are added
-                // during the post.
-                ApiHttpRequestService.Post<object>(apiKey, "SubmitQueue", queue.ToArray()).Wait();
+                LoggingService.LogInfo($"Queue contains {sent.Length} requests. Submitting to API.");
+                ApiHttpRequestService.Post<object>(apiKey, "SubmitQueue", sent).Wait();
             }
             catch (Exception ex)
             {
@@ -120,8 +126,8 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
             }
 
             // Runs even after a failed post, so the events that failed are dropped and not
-            // retried. Events added after the snapshot are cleared as well.
-            ClearQueue();
+            // retried. Events added after the snapshot stay queued for the next submit.
+            ClearQueue(sent);
         }
 
         void AddToQueue(AssetTrackerRequestModel request)
@@ -132,12 +138,12 @@ namespace Alteza.Connectors.Dam.Bynder.Common.Services.AssetTracker
             }
         }
 
-        void ClearQueue()
+        void ClearQueue(AssetTrackerRequestModel[] sent)
         {
             lock (lockQueue)
             {
                 LoggingService.LogInfo($"Clearing queue.");
-                queue.Clear();
+                queue.RemoveAll(sent.Contains);
             }
         }
     }

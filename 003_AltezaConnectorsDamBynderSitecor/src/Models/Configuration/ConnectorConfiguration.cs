@@ -43,9 +43,8 @@ public class ConnectorConfiguration
         string sitecoreFieldId = null,
         string sitecoreFieldType = "image")
     {
-        // sitecoreFieldId is parsed as an ID without a null check, so callers must pass a valid
-        // field ID.
-        var fieldConfig = GetFieldConfiguration(new ID(sitecoreFieldId), sitecoreFieldType);
+        // Without a sitecoreFieldId, the global configuration for the field type applies.
+        var fieldConfig = GetFieldConfiguration(sitecoreFieldId == null ? ID.Null : new ID(sitecoreFieldId), sitecoreFieldType);
         var assetTypes2 = assetTypes;
         // Asset types set for the field override the assetTypes argument.
         if (!string.IsNullOrEmpty(fieldConfig?.AssetTypes))
