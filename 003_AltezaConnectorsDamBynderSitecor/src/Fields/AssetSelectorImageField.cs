@@ -163,13 +163,13 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
         protected void ProcessAssetSelectorResult(ClientPipelineArgs args)
         {
+            // The JSON is kept inside CDATA so that its quotes and angle brackets do not break the
+            // XML.
+            var xmlValue = "<asset><![CDATA[" + args.Result + "]]></asset>";
             // Nothing is written when the dialog is cancelled or returns the selection already
             // stored. This avoids a spurious modified flag.
-            if (args.HasResult && !Value.Equals("<asset><![CDATA[" + args.Result + "]]></asset>"))
+            if (args.HasResult && !Value.Equals(xmlValue))
             {
-                // The JSON is kept inside CDATA so that its quotes and angle brackets do not break
-                // the XML.
-                var xmlValue = "<asset><![CDATA[" + args.Result + "]]></asset>";
                 SetValue(xmlValue);
                 UpdateSelectionHtml();
                 SetModified();
@@ -307,7 +307,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var assetIndex = 0;
             // The preview rendition comes from the per-field configuration and falls back to the
             // local default derivative when the field setting is empty.
-            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(GetFieldId() == null ? Sitecore.Data.ID.Null : new ID(GetFieldId()), "image").DefaultEditorDerivative
+            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(GetFieldId(), "image").DefaultEditorDerivative
                 .ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
             html.AppendLine("<div class=\"scContentControlImageImage\" style=\"text-align:left; min-height: 128px\">");
             if (selection?.Type == AssetSelectionType.Assets)

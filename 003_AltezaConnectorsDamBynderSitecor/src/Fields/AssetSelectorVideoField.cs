@@ -116,11 +116,10 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
         protected void ProcessAssetSelectorResult(ClientPipelineArgs args)
         {
-            if (args.HasResult && !Value.Equals($"<asset><![CDATA[{args.Result}]]></asset>"))
+            // The raw selector JSON is stored in CDATA so it survives the XML wrapping unchanged.
+            var value = $"<asset><![CDATA[{args.Result}]]></asset>";
+            if (args.HasResult && !Value.Equals(value))
             {
-                // The raw selector JSON is stored in CDATA so it survives the XML wrapping
-                // unchanged.
-                var value = $"<asset><![CDATA[{args.Result}]]></asset>";
                 SetValue(value);
                 // The pane is redrawn from the new value before the field is marked modified.
                 UpdateSelectionHtml();
@@ -185,7 +184,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
             var builder = new StringBuilder();
             // The poster uses the field's editor derivative, falling back to the default
             // derivative, matched by name ignoring case.
-            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(GetFieldId() == null ? Sitecore.Data.ID.Null : new Sitecore.Data.ID(GetFieldId()), "video").DefaultEditorDerivative.ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
+            var previewDerivative = ConfigurationService.Configuration.GetFieldConfiguration(GetFieldId(), "video").DefaultEditorDerivative.ReturnFirstNotEmpty(ConfigurationService.Configuration.Local.DefaultDerivative);
             builder.AppendLine("<div class=\"scContentControlImageImage\" style=\"text-align:left; min-height: 128px\">");
             // A player is drawn only for a file selection that has a file URL.
             if (selection != null && selection.Type == AssetSelectionType.File && selection.File != null)

@@ -43,8 +43,7 @@ public class ConnectorConfiguration
         string sitecoreFieldId = null,
         string sitecoreFieldType = "image")
     {
-        // Without a sitecoreFieldId, the global configuration for the field type applies.
-        var fieldConfig = GetFieldConfiguration(sitecoreFieldId == null ? ID.Null : new ID(sitecoreFieldId), sitecoreFieldType);
+        var fieldConfig = GetFieldConfiguration(sitecoreFieldId, sitecoreFieldType);
         var assetTypes2 = assetTypes;
         // Asset types set for the field override the assetTypes argument.
         if (!string.IsNullOrEmpty(fieldConfig?.AssetTypes))
@@ -65,6 +64,14 @@ public class ConnectorConfiguration
         url += $"&remoteLogging={RemoteLoggingEnabled}&storeMetaProperties={fieldConfig?.StoreMetaProperties}";
 
         return url;
+    }
+
+    /// <summary>
+    /// Without a field ID, the global configuration for the field type applies.
+    /// </summary>
+    public FieldConfiguration GetFieldConfiguration(string fieldId, string fieldType = "image")
+    {
+        return GetFieldConfiguration(fieldId == null ? ID.Null : new ID(fieldId), fieldType);
     }
 
     /// <summary>
