@@ -32,8 +32,8 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
         public BucketLink(BaseClient client, SourceFilterBuilderFactory filterBuilderFactory)
         {
-            Assert.ArgumentNotNull((object)client, nameof(client));
-            Assert.ArgumentNotNull((object)filterBuilderFactory, nameof(filterBuilderFactory));
+            Assert.ArgumentNotNull(client, nameof(client));
+            Assert.ArgumentNotNull(filterBuilderFactory, nameof(filterBuilderFactory));
             this.client = client;
             this.filterBuilderFactory = filterBuilderFactory;
         }
@@ -68,7 +68,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
         public override void HandleMessage(Message message)
         {
-            Assert.ArgumentNotNull((object)message, nameof(message));
+            Assert.ArgumentNotNull(message, nameof(message));
             // Messages meant for other fields are ignored, and any other command of this field
             // goes to the base Link behaviour.
             if (!(message["id"] == this.ID))

@@ -60,7 +60,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Services
 
             // Only the Sitecore logger gets the remote endpoint and API key; until this runs, its
             // remote logging stays off.
-            if (loggingService as SitecoreLoggingService is SitecoreLoggingService sitecoreLoggingService)
+            if (loggingService is SitecoreLoggingService sitecoreLoggingService)
             {
                 sitecoreLoggingService.LoggingApiService.SetApiEndpoint(Configuration.Local.ApiEndpointsDomain.ToString(), Configuration.Local.ApiEndpointsLogging.ToString());
                 sitecoreLoggingService.RemoteLoggingEnabled = Configuration.RemoteLoggingEnabled;

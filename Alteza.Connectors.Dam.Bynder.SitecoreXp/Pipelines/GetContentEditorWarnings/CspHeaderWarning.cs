@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Web;
 using Alteza.Connectors.Dam.Bynder.SitecoreXp.Services;
 using Sitecore.Data;
-using Sitecore.Data.Items;
 using Sitecore.Data.Managers;
 using Sitecore.Pipelines.GetContentEditorWarnings;
 
@@ -73,7 +72,7 @@ Consult the <a href=""https://docs.connector-portal.example"" style=""text-decor
         }
             
         // "1" is the only value that suppresses the warning; an empty or any other value keeps it.
-        if (((BaseItem)config.ConnectorSettingsItem)["HideCspWarning"] == "1")
+        if (config.ConnectorSettingsItem["HideCspWarning"] == "1")
         {
             return;
         }

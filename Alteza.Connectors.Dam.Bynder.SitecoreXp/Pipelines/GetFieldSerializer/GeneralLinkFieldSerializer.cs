@@ -27,7 +27,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
         {
             writer.WriteStartObject();
             // Link properties are written first, so an "asset" key comes last in the object.
-            foreach (KeyValuePair<string, string> pair in (IEnumerable<KeyValuePair<string, string>>)properties)
+            foreach (KeyValuePair<string, string> pair in properties)
             {
                 writer.WritePropertyName(pair.Key);
                 writer.WriteValue(pair.Value);

@@ -21,7 +21,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
         protected override void WriteImageObject(IDictionary<string, string> imageProperties, Field field, JsonTextWriter writer)
         {
             writer.WriteStartObject();
-            foreach (KeyValuePair<string, string> imageProperty in (IEnumerable<KeyValuePair<string, string>>) imageProperties)
+            foreach (KeyValuePair<string, string> imageProperty in imageProperties)
             {
                 writer.WritePropertyName(imageProperty.Key);
                 writer.WriteValue(imageProperty.Value);

@@ -39,7 +39,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
             if (string.IsNullOrWhiteSpace(this.renderedValue))
             {
                 FieldRendererResult fieldRendererResult = this.RenderField(field, options?.DisableEditing ?? false);
-                this.renderedValue = ((object) fieldRendererResult).ToString();
+                this.renderedValue = fieldRendererResult.ToString();
             }
             return this.renderedValue;
         }
@@ -85,7 +85,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.GetFieldSerializer
         protected void WriteVideoObject(IDictionary<string, string> videoHtmlProperties, Field field, JsonTextWriter writer)
         {
             writer.WriteStartObject();
-            foreach (KeyValuePair<string, string> pair in (IEnumerable<KeyValuePair<string, string>>)videoHtmlProperties)
+            foreach (KeyValuePair<string, string> pair in videoHtmlProperties)
             {
                 writer.WritePropertyName(pair.Key);
                 writer.WriteValue(pair.Value);
