@@ -53,9 +53,8 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Extensions
             if (!string.IsNullOrWhiteSpace(str))
                 return str;
 
-            foreach (var toCheck in strings)
+            foreach (var s in strings)
             {
-                var s = toCheck;
                 if (!string.IsNullOrWhiteSpace(s))
                     return s;
             }

@@ -354,9 +354,8 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
                 // first asset when one exists, and otherwise the selected file's own URL.
                 var transformedAsset = selection.Assets.FirstOrDefault();
                 var transformedAssetFile = transformedAsset?.Files.FirstOrDefault(f => f.Name.Equals(previewDerivative, StringComparison.OrdinalIgnoreCase));
-                var assetFile = transformedAssetFile;
                 html.AppendLine("<div style=\"" + StyleImageDiv + "\">");
-                html.AppendLine("<img src=\"" + HttpUtility.HtmlAttributeEncode(assetFile?.Url ?? selection.File.Url) + "\" height=\"160\" />");
+                html.AppendLine("<img src=\"" + HttpUtility.HtmlAttributeEncode(transformedAssetFile?.Url ?? selection.File.Url) + "\" height=\"160\" />");
                 html.AppendLine("</div>");
             }
 

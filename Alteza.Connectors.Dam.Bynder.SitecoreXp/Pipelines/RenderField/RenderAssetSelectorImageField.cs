@@ -37,8 +37,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Pipelines.RenderField
             args.DisableWebEditFieldWrapping = true;
             args.DisableWebEditContentEditing = true;
             args.WebEditParameters.AddRange(args.Parameters);
-            RenderFieldResult result = RenderImages(args.FieldValue, args.Parameters);
-            args.Result = result;
+            args.Result = RenderImages(args.FieldValue, args.Parameters);
         }
 
         protected override bool IsImage(RenderFieldArgs args)
