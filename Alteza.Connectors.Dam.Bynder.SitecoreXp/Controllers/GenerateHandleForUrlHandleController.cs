@@ -19,13 +19,13 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Controllers
         {
             // The id arrives URL-encoded; an empty or missing value gives 400 before any database
             // access.
-            var urlDecode = HttpUtility.UrlDecode(sitecoreItemId);
-            if (string.IsNullOrEmpty(urlDecode))
+            var decodedItemId = HttpUtility.UrlDecode(sitecoreItemId);
+            if (string.IsNullOrEmpty(decodedItemId))
             {
                 return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "You must provide sitecore item id");
             }
             // A string that is not a valid ID format throws here rather than producing a 400.
-            ID id = new ID(urlDecode);
+            ID id = new ID(decodedItemId);
             // Reads from the master database so unpublished items and fields are included.
             Database masterDb = Factory.GetDatabase("master");
             Item item = masterDb.GetItem(id);

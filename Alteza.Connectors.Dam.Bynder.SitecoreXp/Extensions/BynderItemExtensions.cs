@@ -236,7 +236,7 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Extensions
 
         #endregion
 
-        #region File
+        #region Derivative
 
         public static AssetFile GetDerivative(this Asset asset, string derivativeName)
         {

@@ -111,8 +111,8 @@ public class AssetSelectorGeneralLinkSearchField : BucketLink
             var cdata = current.Xml.InnerText;
             // Relies on the dialog returning a self-closing link element; the old CDATA text is
             // put back as its body.
-            var itm = result.ToString().Replace("/>", $"><![CDATA[{cdata}]]></link>");
-            SetValue(itm);
+            var newXmlValue = result.ToString().Replace("/>", $"><![CDATA[{cdata}]]></link>");
+            SetValue(newXmlValue);
             SetModified();
         }
     }
@@ -122,9 +122,9 @@ public class AssetSelectorGeneralLinkSearchField : BucketLink
         // An unchanged result is ignored so the field is not marked modified for nothing.
         if (args.HasResult && !Value.Equals(args.Result))
         {
-            var selectedAsset = JsonConvert.DeserializeObject<Api.Dam.Bynder.Models.Assets.AssetSelection>(args.Result);
-            var asset = selectedAsset?.Assets?.FirstOrDefault();
-            var assetFile = selectedAsset?.File;
+            var selection = JsonConvert.DeserializeObject<Api.Dam.Bynder.Models.Assets.AssetSelection>(args.Result);
+            var asset = selection?.Assets?.FirstOrDefault();
+            var assetFile = selection?.File;
             
             // Without both a first asset and a file, the field value stays as it is.
             if (asset == null || assetFile == null)

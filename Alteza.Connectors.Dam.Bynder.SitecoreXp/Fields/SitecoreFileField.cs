@@ -50,17 +50,17 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Fields
 
             try
             {
-                var qs = Assembly.Load("Sitecore.XA.Foundation.SitecoreExtensions");
-                var iqs = qs.GetType("Sitecore.XA.Foundation.SitecoreExtensions.Services.IQueryService");
-                if (iqs == null)
+                var extensionsAssembly = Assembly.Load("Sitecore.XA.Foundation.SitecoreExtensions");
+                var queryServiceType = extensionsAssembly.GetType("Sitecore.XA.Foundation.SitecoreExtensions.Services.IQueryService");
+                if (queryServiceType == null)
                 {
                     return source;
                 }
 
-                dynamic iqsInstance = Sitecore.DependencyInjection.ServiceLocator.ServiceProvider.GetService(iqs);
+                dynamic queryService = Sitecore.DependencyInjection.ServiceLocator.ServiceProvider.GetService(queryServiceType);
                 // Resolve is bound at runtime through dynamic; a null service or a null result
                 // falls back to the raw query string.
-                return iqsInstance?.Resolve(source, ItemID) ?? source;
+                return queryService?.Resolve(source, ItemID) ?? source;
             }
             catch (Exception)
             {

@@ -64,8 +64,8 @@ namespace Alteza.Connectors.Dam.Bynder.SitecoreXp.Services
             // wrapper layer would shift it.
             var frame = new StackFrame(2);
             var method = frame.GetMethod();
-            var type2 = method.ReflectedType.FullName;
-            return $"[Alteza.Connectors.Dam.Bynder][{GetAssemblyVersion()}] {type.ToUpper()} ({DateTime.Now:s}) in method '{type2}.{callerMethod}': {message} {exception}";
+            var callerType = method.ReflectedType.FullName;
+            return $"[Alteza.Connectors.Dam.Bynder][{GetAssemblyVersion()}] {type.ToUpper()} ({DateTime.Now:s}) in method '{callerType}.{callerMethod}': {message} {exception}";
         }
 
         private String GetAssemblyVersion()

@@ -44,15 +44,15 @@ public class ConnectorConfiguration
         string sitecoreFieldType = "image")
     {
         var fieldConfig = GetFieldConfiguration(sitecoreFieldId, sitecoreFieldType);
-        var assetTypes2 = assetTypes;
+        var effectiveAssetTypes = assetTypes;
         // Asset types set for the field override the assetTypes argument.
         if (!string.IsNullOrEmpty(fieldConfig?.AssetTypes))
         {
-            assetTypes2 = fieldConfig?.AssetTypes;
+            effectiveAssetTypes = fieldConfig?.AssetTypes;
         }
 
         var url = "?language=" + (language ?? Remote.Bynder.AssetSelector.Language)
-                               + "&assettypes=" + assetTypes2
+                               + "&assettypes=" + effectiveAssetTypes
                                + "&mode=" + mode
                                + "&portalurl=" + (portalUrl ?? Remote.Bynder.PortalUrl);
 
