@@ -14,7 +14,7 @@ using static Alteza.Tests.TestSite;
 namespace Alteza.Tests
 {
     /// <summary>
-    /// Jobs 4 to 7: the content editor's DAM fields, driven as the content editor drives them.
+    /// The content editor's DAM fields, driven as the content editor drives them.
     /// </summary>
     public class FieldTests
     {

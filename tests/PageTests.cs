@@ -6,7 +6,7 @@ using Xunit;
 namespace Alteza.Tests
 {
     /// <summary>
-    /// Jobs 8 and 13 to 16: the module's pages as ASP.NET serves them in the example host.
+    /// The module's pages as ASP.NET serves them in the example host.
     /// </summary>
     public class PageTests
     {

@@ -23,7 +23,7 @@ using static Alteza.Tests.TestSite;
 namespace Alteza.Tests
 {
     /// <summary>
-    /// Jobs 9, 10 and 17 to 22: site rendering, Layout Service JSON and the module's other handlers.
+    /// Site rendering, Layout Service JSON and the module's other handlers.
     /// </summary>
     public class RenderingTests
     {

@@ -25,8 +25,8 @@ using static Alteza.Tests.TestSite;
 namespace Alteza.Tests
 {
     /// <summary>
-    /// Jobs 1, 2, 3, 11 and 12: start-up, warnings, the API key field, asset tracking and remote
-    /// logging, through the include config.
+    /// Start-up, warnings, the API key field, asset tracking and remote logging, through the
+    /// include config.
     /// </summary>
     public class StartupTests
     {
